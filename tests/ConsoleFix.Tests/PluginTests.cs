@@ -28,7 +28,6 @@ namespace ConsoleFix.Tests
         public PluginTests()
         {
             ConsoleInput.text = ChatInput.text = "";
-            ConsoleInput.caretPosition = ChatInput.caretPosition = 0;
         }
 
         private static string LastLine(Terminal terminal) => terminal.m_output[^1];
