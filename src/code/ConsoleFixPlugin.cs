@@ -469,11 +469,11 @@ namespace ConsoleFix
                     return;
                 }
 
-                bool layoutRequested = false;
+                bool printableTyped = false;
                 string inputString = Input.inputString;
                 for (int i = 0; i < inputString.Length; i++)
                 {
-                    if (!char.IsControl(inputString[i])) { layoutRequested = true; break; }
+                    if (!char.IsControl(inputString[i])) { printableTyped = true; break; }
                 }
                 float now = Time.unscaledTime;
 
@@ -494,7 +494,7 @@ namespace ConsoleFix
                             craftImeForcedOff = true;
                         }
                     }
-                    else if (layoutRequested
+                    else if (printableTyped
                          && CfgCraftRefocus.Value
                          && !GuiInputField.VirtualKeyboardOpen
                          && craftFieldLastFocused.TryGetValue(id, out float lost)
