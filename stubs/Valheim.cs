@@ -18,16 +18,11 @@ public class Terminal : MonoBehaviour
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
-    public delegate List<string> ConsoleOptionsFetcher();
-
     public class ConsoleCommand
     {
         internal readonly ConsoleEvent action;
 
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
-            bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
-            ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false,
-            bool remoteCommand = false, bool onlyAdmin = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
             this.action = action;
             commands[command.ToLowerInvariant()] = this;

@@ -522,7 +522,7 @@ namespace ConsoleFix
         {
             new Terminal.ConsoleCommand("consolefix",
                 "ConsoleFix: показать состояние или переключить (translit/refocus/ime/chatrefocus/chatslash on|off)",
-                new Terminal.ConsoleEvent(args =>
+                args =>
                 {
                     if (args.Args != null && args.Args.Length >= 3)
                     {
@@ -558,8 +558,7 @@ namespace ConsoleFix
                         $"чат refocus={CfgChatRefocus.Value}, slash={CfgChatSlash.Value} | " +
                         $"таблички/порталы refocus={CfgTextRefocus.Value}, ime={CfgTextImeOff.Value} | " +
                         $"крафт refocus={CfgCraftRefocus.Value}, ime={CfgCraftImeOff.Value}");
-                }),
-                false, false, false, false, false, null, false, false, false);
+                });
         }
     }
 }
